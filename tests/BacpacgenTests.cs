@@ -24,12 +24,7 @@ namespace Tests
         private static int Run(out string strConsole, params string[] vecArgs)
         {
             var strDll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("001_bacpacgen", "src", "bin")), "bacpacgen.dll");
-            var objInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-            objInfo.ArgumentList.Add(strDll);
-            foreach (var strArg in vecArgs)
-            {
-                objInfo.ArgumentList.Add(strArg);
-            }
+            var objInfo = new ProcessStartInfo("dotnet", vecArgs.Prepend(strDll)) { RedirectStandardOutput = true };
             using (var objProcess = Process.Start(objInfo))
             {
                 strConsole = objProcess.StandardOutput.ReadToEnd();
