@@ -111,7 +111,7 @@ namespace bacpacgen
                 Console.WriteLine("Log: Create empty file '" + destinationBacpacPath + "'. ");
                 try
                 {
-                    var dir = Path.GetDirectoryName(destinationBacpacPath);
+                    var dir = Path.GetDirectoryName(Path.GetFullPath(destinationBacpacPath));
                     if (!Directory.Exists(dir))
                     {
                         Directory.CreateDirectory(dir);
@@ -194,6 +194,16 @@ namespace bacpacgen
             return foundFiles;
         }
 
+        //  only a dll of exactly the wanted name, inside Program Files, may be loaded
+        private static bool IsTrustedDll(string strDll, string strDllName)
+        {
+            string strFullPath = Path.GetFullPath(strDll);
+            return string.Equals(Path.GetFileName(strFullPath), strDllName, StringComparison.OrdinalIgnoreCase)
+                && new[] { Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86 }
+                    .Select(folder => Environment.GetFolderPath(folder))
+                    .Any(strFolder => 0 != strFolder.Length && strFullPath.StartsWith(Path.TrimEndingDirectorySeparator(strFolder) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+        }
+
         private static Assembly LoadFromSameFolder(object sender, ResolveEventArgs args)
         {
             string strDllName = new AssemblyName(args.Name).Name + ".dll";
@@ -231,7 +241,7 @@ namespace bacpacgen
             //  search in dlls vector
             foreach (var dll in Cash.vecDlls)
             {
-                if (dll.ToLower().EndsWith(strDllName_LowerCase))
+                if (IsTrustedDll(dll, strDllName))
                 {
                     Console.WriteLine("Log: ++ " + dll + ". ");
                     return Assembly.LoadFrom(dll);
@@ -248,7 +258,7 @@ namespace bacpacgen
                 //  search in dlls vector
                 foreach (var dll in vecFiles)
                 {
-                    if (dll.ToLower().EndsWith(strDllName_LowerCase))
+                    if (IsTrustedDll(dll, strDllName))
                     {
                         Console.WriteLine("Log: ++ " + dll + ". ");
                         return Assembly.LoadFrom(dll);
