@@ -166,7 +166,7 @@ namespace bacpacgen
 
         #region Assembly resolve
 
-        private class Cash
+        private class Cache
         {
             public static int nVecIndex = 0;
             public static List<string> vecDlls = new List<string>();
@@ -239,7 +239,7 @@ namespace bacpacgen
             }
 
             //  search in dlls vector
-            foreach (var dll in Cash.vecDlls)
+            foreach (var dll in Cache.vecDlls)
             {
                 if (IsTrustedDll(dll, strDllName))
                 {
@@ -248,12 +248,12 @@ namespace bacpacgen
                 }
             }
 
-            for (; Cash.nVecIndex < vecFolders.Count; )
+            for (; Cache.nVecIndex < vecFolders.Count; )
             {
-                Console.WriteLine("Log: -- " + vecFolders[Cash.nVecIndex] + ". ");
-                List<string> vecFiles = GetDirectoryFiles(vecFolders[Cash.nVecIndex], "*.dll", SearchOption.AllDirectories);
-                ++Cash.nVecIndex;
-                Cash.vecDlls.AddRange(vecFiles);
+                Console.WriteLine("Log: -- " + vecFolders[Cache.nVecIndex] + ". ");
+                List<string> vecFiles = GetDirectoryFiles(vecFolders[Cache.nVecIndex], "*.dll", SearchOption.AllDirectories);
+                ++Cache.nVecIndex;
+                Cache.vecDlls.AddRange(vecFiles);
 
                 //  search in dlls vector
                 foreach (var dll in vecFiles)
