@@ -204,7 +204,7 @@ namespace bacpacgen
                     .Any(strFolder => 0 != strFolder.Length && strFullPath.StartsWith(Path.TrimEndingDirectorySeparator(strFolder) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
         }
 
-        private static Assembly LoadFromSameFolder(object sender, ResolveEventArgs args)
+        private static Assembly LoadFromFileSystem(object sender, ResolveEventArgs args)
         {
             string strDllName = new AssemblyName(args.Name).Name + ".dll";
             string strDllName_LowerCase = strDllName.ToLower();
@@ -275,7 +275,7 @@ namespace bacpacgen
 
         static void Main(string[] vecArgs)
         {
-            AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(LoadFromSameFolder);
+            AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(LoadFromFileSystem);
 
             Work(ref vecArgs);
         }
